@@ -1,0 +1,438 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+
+public static partial class StringExtensions
+{
+    [System.Runtime.InteropServices.DllImport(@"kernel32.dll", EntryPoint = "GetShortPathNameW", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern UInt32 GetShortPathName(string longPath, System.Text.StringBuilder shortPath, UInt32 bufferLength);
+
+    /// <summary>
+    /// The path must exist: the first call with an empty buffer asks for the needed length, which
+    /// includes the terminating null, and the second fills the buffer. An empty result is reported
+    /// as IOException.
+    /// </summary>
+    public static async Task<string> ReadShortPath(this string Path)
+    {
+        await ThreadPoolTasks.YieldAwaiter;
+        uint l = GetShortPathName(Path, null, 0);
+        System.Text.StringBuilder r = new System.Text.StringBuilder((int)l);
+        GetShortPathName(Path, r, l);
+        if (r.Length <= 0) throw new IOException();
+        return r.ToString();
+    }
+
+    public static Task CopyFileAsync(this string source, string destination)
+    {
+        CopyCapture capture = new CopyCapture();
+        capture.Source = source;
+        capture.Destination = destination;
+        return am.gk<IOException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(capture.cx)), 9300);
+    }
+
+    public static Task DeleteAsync(this string fullPath)
+    {
+        DeleteCapture capture = new DeleteCapture();
+        capture.FilePath = fullPath;
+        return am.gk<IOException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(capture.dl)), 9300);
+    }
+
+    public static Task<string[]> ListEntriesAsync(this string folderFull)
+    {
+        StringsCapture capture = new StringsCapture();
+        capture.FilePath = folderFull;
+        return am.gj<string[], IOException>(ThreadPoolTasks.RunFuncOnThreadPool<string[]>(new Func<string[]>(capture.dq)), 9300);
+    }
+
+    public static Task<bool> ExistsAsync(this string fullPath)
+    {
+        BoolCapture capture = new BoolCapture();
+        capture.FilePath = fullPath;
+        return am.gj<bool, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<bool>(new Func<bool>(capture.dn)), 9300);
+    }
+
+    public static Task<bool> HasFileAsync(this string fullPath)
+    {
+        ExistsCapture capture = new ExistsCapture();
+        capture.FilePath = fullPath;
+        return am.gj<bool, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<bool>(new Func<bool>(capture.ds)), 9300);
+    }
+
+    /// <summary>
+    /// Walks FilePath depth-first, one entry at a time. Each path is first listed as a folder; only
+    /// an IOException from that listing makes it be handled as a file. Cancellation is checked
+    /// before each step and surfaces as OperationCanceledException.
+    /// </summary>
+    public static async Task ScanFilesAsync<T>(this string FilePath, Action<FileInfo, object> callback, object callbackState, SortedDictionary<string, T> filter, CancellationToken Token)
+    {
+        DirectoryListing<T> listing = new DirectoryListing<T>();
+        listing.Token = Token;
+        listing.Directory = FilePath;
+        listing.Entries = null;
+        bool isFile = false;
+        try
+        {
+            // Folders that are missing, too long or not readable end this branch quietly, because
+            // ListEntries turns those errors into ArgumentException.
+            await am.gg(am.gk<ArgumentException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(listing.ListEntries)), 9300));
+        }
+        catch (ArgumentException)
+        {
+            return;
+        }
+        catch (IOException)
+        {
+            isFile = true;
+        }
+        if (isFile)
+        {
+            listing.Token.ThrowIfCancellationRequested();
+            // A null filter accepts every file. Keys are extensions without the dot, matched by
+            // the dictionary's comparer. GetExtension reads after the last dot in the whole path,
+            // so "C:\a.b\file" is checked as "b\file".
+            if (filter != null && !filter.ContainsKey(GetExtension(listing.Directory)))
+            {
+                return;
+            }
+            // A file whose info cannot be read is skipped, so the callback never sees it.
+            try
+            {
+                FileInfo fileInfo = await am.gg<FileInfo>(GetFileInfoAsync(listing.Directory));
+                listing.Token.ThrowIfCancellationRequested();
+                callback(fileInfo, callbackState);
+            }
+            catch (IOException)
+            {
+            }
+            return;
+        }
+        foreach (string entry in listing.Entries)
+        {
+            listing.Token.ThrowIfCancellationRequested();
+            await am.gg(ScanFilesAsync<T>(entry, callback, callbackState, filter, listing.Token));
+        }
+    }
+
+    public static Task<FileInfo> GetFileInfoAsync(this string @fullPath)
+    {
+        FileInfoCapture capture = new FileInfoCapture();
+        capture.FilePath = fullPath;
+        return am.gj<FileInfo, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<FileInfo>(new Func<FileInfo>(capture.cq)), 9300);
+    }
+
+    public static string CombinePathWithSuffix(this string @fullPath, string prefix)
+    {
+        // The prefix goes before the file name: "C:\d\a.txt" with "x_" gives "C:\d\x_a.txt".
+        return Path.Combine(GetDirectoryName(fullPath), prefix + GetFileName(fullPath));
+    }
+
+    public static string AddSuffixBeforeExtension(this string @fullPath, string insertBeforeExtension)
+    {
+        // The suffix goes after the last dot anywhere in the path. A trailing dot gives an empty
+        // extension, so "a." with "_1" becomes "a_1" and the dot is lost.
+        string name = GetPathWithoutExtension(fullPath) + insertBeforeExtension;
+        string extension = GetExtension(fullPath);
+        if (extension.Length > 0)
+        {
+            return name + ResourceStrings.GetString(1693976765) + extension;
+        }
+        return name;
+    }
+
+    public static string GetPathWithoutExtension(this string @fullPath)
+    {
+        // Takes the last dot in the whole string, folders included: "C:\v1.2\readme" gives
+        // "C:\v1".
+        int num = @fullPath.LastIndexOf('.');
+        return (num < 0) ? @fullPath : @fullPath.Substring(0, num);
+    }
+
+    public static string GetExtension(this string @fullPath)
+    {
+        int num = @fullPath.LastIndexOf('.');
+        return (num < 0) ? string.Empty : @fullPath.Substring(num + 1);
+    }
+
+    public static string GetFileName(this string myselfPath) => Path.GetFileName(myselfPath);
+    public static string GetDirectoryName(this string myselfPath) => Path.GetDirectoryName(myselfPath);
+    public static string ChangeExtension(this string name, string locate)
+    {
+        string name2 = name;
+        string text = GetPathWithoutExtension(name2);
+        string text2 = ResourceStrings.GetString(1693976765);
+        // The separator is added even when locate is empty.
+        return text + text2 + locate;
+    }
+    public static string CombinePath(this string folderPath, string locate) => Path.Combine(folderPath, locate);
+
+    /// <summary>
+    /// The result alternates whitespace runs and words and always starts with a run, which is empty
+    /// when text starts with a word: "ab\t c" gives "", "ab", "  ", "c". Each whitespace char
+    /// becomes one space, so lengths are kept. Empty text gives an empty list.
+    /// </summary>
+    public static List<string> SplitWhitespace(this string @text)
+    {
+        List<string> list = new List<string>();
+        StringBuilder builder = new StringBuilder();
+        int index = 0;
+        while (true)
+        {
+            if (index >= text.Length)
+            {
+                return list;
+            }
+            if (char.IsWhiteSpace(text, index))
+            {
+                builder.Clear();
+                do
+                {
+                    builder.Append(' ');
+                    index++;
+                }
+                while (index < text.Length && char.IsWhiteSpace(text, index));
+                list.Add(builder.ToString());
+            }
+            else
+            {
+                list.Add(string.Empty);
+            }
+            if (index >= text.Length)
+            {
+                return list;
+            }
+            builder.Clear();
+            do
+            {
+                builder.Append(text[index]);
+                index++;
+            }
+            while (index < text.Length && !char.IsWhiteSpace(text, index));
+            list.Add(builder.ToString());
+        }
+    }
+
+    /// <summary>
+    /// num must be between 0 and the length, or Substring throws.
+    /// </summary>
+    public static string SkipChars(this string @s, int num) => s.Substring(num, s.Length - num);
+
+    /// <summary>
+    /// target is a regular expression, not literal text, so "." counts every character.
+    /// </summary>
+    public static uint CountMatches(this string @s, string target) => (uint)Regex.Matches(s, target).Count;
+
+    public static uint CountChar(this string @s, char target)
+    {
+        uint num = 0;
+        string text = s;
+        int num2 = 0;
+        while (num2 < text.Length)
+        {
+            bool flag = text[num2] == target;
+            if (flag)
+            {
+                num += 1;
+            }
+            num2++;
+        }
+        return num;
+    }
+
+    public static OrderedSet<char> ToCharSet(this string @s)
+    {
+        OrderedSet<char> set = new OrderedSet<char>();
+        foreach (char ch in s)
+        {
+            // Only the keys matter. They come out sorted and without duplicates, so "banana" gives
+            // a, b, n.
+            set[ch] = false;
+        }
+        return set;
+    }
+
+    public static string FilterChars(this string @s, OrderedSet<char> set)
+    {
+        StringBuilder stringBuilder = new StringBuilder();
+        foreach (char ch in s)
+        {
+            if (set.ContainsKey(ch))
+            {
+                stringBuilder.Append(ch);
+            }
+        }
+        return stringBuilder.ToString();
+    }
+
+    /// <summary>
+    /// Splits at the last target: "a.b.c" with '.' gives "a.b" and "c". With no match, former is
+    /// the whole string and latter is empty.
+    /// </summary>
+    public static void SplitLast(this string @s, char target, out string former, out string latter)
+    {
+        int num = s.LastIndexOf(target);
+        if (num < 0)
+        {
+            former = s;
+            latter = string.Empty;
+            return;
+        }
+        former = s.Substring(0, num);
+        latter = s.Substring(num + 1);
+    }
+
+    public static string JoinWith(IEnumerable<string> ay, string separetor)
+    {
+        IEnumerator<string> enumerator = ay.GetEnumerator();
+        if (!enumerator.MoveNext()) return string.Empty;
+        StringBuilder stringBuilder = new StringBuilder(enumerator.Current);
+        while (enumerator.MoveNext())
+        stringBuilder.Append(separetor + enumerator.Current);
+        return stringBuilder.ToString();
+    }
+
+    /// <summary>
+    /// Characters the encoding cannot represent come back as that encoding's replacement.
+    /// </summary>
+    public static string RoundTripEncoding(this string text)
+    {
+        Encoding encoding = Encoding.GetEncoding(ResourceStrings.GetString(1693976709));
+        byte[] bytes = encoding.GetBytes(text);
+        return encoding.GetString(bytes, 0, bytes.Length);
+    }
+
+    /// <summary>
+    /// Pieces that are empty or only whitespace are dropped, and the rest are trimmed.
+    /// </summary>
+    public static List<string> SplitTrimmed(this string strings, char[] separators)
+    {
+        List<string> list = new List<string>();
+        foreach (string item in strings.Split(separators))
+        {
+            string trimmed = item.Trim();
+            if (trimmed.Length > 0)
+            {
+                list.Add(trimmed);
+            }
+        }
+        return list;
+    }
+
+    /// <summary>
+    /// The last chunk holds the remainder: "abcdefg" split by 3 gives "abc", "def", "g". Empty
+    /// input gives an empty list.
+    /// </summary>
+    public static List<string> ChunkString(this string @s, int divideLength)
+    {
+        int num = s.Length;
+        int num2 = 0;
+        List<string> list = new List<string>();
+        while (num > 0)
+        {
+            num -= divideLength;
+            list.Add(s.Substring(num2, num < 0 ? divideLength + num : divideLength));
+            num2 += divideLength;
+        }
+        return list;
+    }
+
+    /// <summary>
+    /// Characters outside the category act as separators and are dropped. With None, "ab,,c" in
+    /// LowercaseLetter gives "ab", "", "c". RemoveEmptyEntries gives "ab", "c".
+    /// </summary>
+    public static List<string> SplitByCategory(this string @s, UnicodeCategory category, StringSplitOptions historpa)
+    {
+        List<string> list = new List<string>();
+        StringBuilder builder = new StringBuilder();
+        foreach (char ch in s)
+        {
+            if (char.GetUnicodeCategory(ch) == category)
+            {
+                builder.Append(ch);
+            }
+            else if (historpa != StringSplitOptions.RemoveEmptyEntries || builder.Length > 0)
+            {
+                list.Add(builder.ToString());
+                builder.Clear();
+            }
+        }
+        if (historpa == StringSplitOptions.RemoveEmptyEntries && builder.Length <= 0)
+        {
+            return list;
+        }
+        list.Add(builder.ToString());
+        return list;
+    }
+
+    private sealed class DirectoryListing<T>
+    {
+        public CancellationToken Token;
+        public string[] Entries;
+        public string Directory;
+
+        internal void ListEntries()
+        {
+            // Cancellation is checked before the disk is touched.
+            this.Token.ThrowIfCancellationRequested();
+            try
+            {
+                string[] array = System.IO.Directory.GetFileSystemEntries(this.Directory.EndsWith(ResourceStrings.GetString(1693976749)) ? (this.Directory + ResourceStrings.GetString(1693976757)) : this.Directory);
+                this.Entries = array;
+            }
+            catch (ArgumentException)
+            {
+                throw;
+            }
+            catch (UnauthorizedAccessException innerException)
+            {
+                // Access, missing-folder and path-length errors are turned into ArgumentException,
+                // so ScanFilesAsync skips the path. An IOException passes through unchanged, and
+                // the caller reads that as "this is a file".
+                throw new ArgumentException(string.Empty, innerException);
+            }
+            catch (DirectoryNotFoundException innerException2)
+            {
+                throw new ArgumentException(string.Empty, innerException2);
+            }
+            catch (PathTooLongException innerException3)
+            {
+                throw new ArgumentException(string.Empty, innerException3);
+            }
+        }
+    }
+
+    private sealed partial class FileInfoCapture
+    {
+        public string FilePath;
+    }
+
+    private sealed partial class CopyCapture
+    {
+        public string Source;
+        public string Destination;
+    }
+
+    private sealed partial class DeleteCapture
+    {
+        public string FilePath;
+    }
+
+    private sealed partial class BoolCapture
+    {
+        public string FilePath;
+    }
+
+    private sealed partial class StringsCapture
+    {
+        public string FilePath;
+    }
+
+    private sealed partial class ExistsCapture
+    {
+        public string FilePath;
+    }
+}
