@@ -75,3 +75,15 @@ public sealed class OrderedSet<T> : SortedDictionary<T, bool>, ICollection<T>, I
         }
     }
 }
+
+/// <summary>
+/// An item that gives its own clone through ce.
+/// </summary>
+public interface d<T>
+{
+    T ce(object state);
+}
+
+public interface bt<T>
+{
+}

@@ -215,10 +215,10 @@ public static class ThreadPoolTasks
 
     public struct ThreadPoolContinuationAwaiter : INotifyCompletion
     {
-        public bool IsCompleted() => false;
+        public bool IsCompleted => false;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public ThreadPoolContinuationAwaiter GetAwaiter2() => this;
+        public ThreadPoolContinuationAwaiter GetAwaiter() => this;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void GetResult()
@@ -243,10 +243,10 @@ public static class ThreadPoolTasks
 
     public struct ThreadPoolYieldAwaiter : INotifyCompletion
     {
-        public bool IsCompleted() => false;
+        public bool IsCompleted => false;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public ThreadPoolYieldAwaiter GetAwaiter3() => this;
+        public ThreadPoolYieldAwaiter GetAwaiter() => this;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void GetResult()
