@@ -95,6 +95,15 @@ public class HelperTests
     }
 
     [Fact]
+    public async Task ReadShortPathGivesThePathOrIOException()
+    {
+        string file = Path.Combine(this.work, "long name.txt");
+        File.WriteAllText(file, "");
+        Assert.Equal(file, await file.ReadShortPath());
+        await Assert.ThrowsAsync<IOException>(() => Path.Combine(this.work, "missing").ReadShortPath());
+    }
+
+    [Fact]
     public void PathHelpers()
     {
         string dot = S(1693976765);
