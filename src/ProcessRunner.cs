@@ -18,6 +18,7 @@ internal sealed partial class ProcessRunner
     {
         Console.CancelKeyPress += OnCancelKeyPress;
         RunAsync(args).Wait();
+        currentProcess.Dispose();
     }
 
     private static async Task RunAsync(string[] args)
@@ -134,17 +135,19 @@ internal sealed partial class ProcessRunner
         string level = args[2];
         byte parsedLevel;
         // Only checks that the level is an integer 0-255, and stops silently if not; the original
-        // text is what gets passed on.
+        // text, less the white space that the check allows around it, is what gets passed on.
         if (!byte.TryParse(level, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out parsedLevel))
         {
             return;
         }
 
-        // The first Process has already been started, so the second run gets a fresh one.
+        // The first Process has already been started, so it is released and the second run gets a
+        // fresh one.
+        currentProcess.Dispose();
         currentProcess = new Process();
         try
         {
-            await CommandLine.RunProcessAsync(currentProcess, string.Concat(new string[] { ResourceStrings.GetString(1693976896), level, ResourceStrings.GetString(1693976846), inputPath, ResourceStrings.GetString(1693976857) }), ProcessPriorityClass.Idle, new Action<string>(Console.WriteLine));
+            await CommandLine.RunProcessAsync(currentProcess, string.Concat(new string[] { ResourceStrings.GetString(1693976896), level.Trim(), ResourceStrings.GetString(1693976846), inputPath, ResourceStrings.GetString(1693976857) }), ProcessPriorityClass.Idle, new Action<string>(Console.WriteLine));
         }
         catch
         {
