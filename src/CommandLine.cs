@@ -28,7 +28,7 @@ public static class CommandLine
         }
         catch (InvalidOperationException)
         {
-            return am.gf;
+            return Task.CompletedTask;
         }
         catch (Exception innerException)
         {

@@ -32,35 +32,35 @@ public static partial class StringExtensions
         CopyCapture capture = new CopyCapture();
         capture.Source = source;
         capture.Destination = destination;
-        return am.gk<IOException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(capture.cx)), 9300);
+        return AwaitExtensions.WithTimeout<IOException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(capture.cx)), 9300);
     }
 
     public static Task DeleteAsync(this string fullPath)
     {
         DeleteCapture capture = new DeleteCapture();
         capture.FilePath = fullPath;
-        return am.gk<IOException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(capture.dl)), 9300);
+        return AwaitExtensions.WithTimeout<IOException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(capture.dl)), 9300);
     }
 
     public static Task<string[]> ListEntriesAsync(this string folderFull)
     {
         StringsCapture capture = new StringsCapture();
         capture.FilePath = folderFull;
-        return am.gj<string[], IOException>(ThreadPoolTasks.RunFuncOnThreadPool<string[]>(new Func<string[]>(capture.dq)), 9300);
+        return AwaitExtensions.WithTimeout<string[], IOException>(ThreadPoolTasks.RunFuncOnThreadPool<string[]>(new Func<string[]>(capture.dq)), 9300);
     }
 
     public static Task<bool> ExistsAsync(this string fullPath)
     {
         BoolCapture capture = new BoolCapture();
         capture.FilePath = fullPath;
-        return am.gj<bool, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<bool>(new Func<bool>(capture.dn)), 9300);
+        return AwaitExtensions.WithTimeout<bool, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<bool>(new Func<bool>(capture.dn)), 9300);
     }
 
     public static Task<bool> HasFileAsync(this string fullPath)
     {
         ExistsCapture capture = new ExistsCapture();
         capture.FilePath = fullPath;
-        return am.gj<bool, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<bool>(new Func<bool>(capture.ds)), 9300);
+        return AwaitExtensions.WithTimeout<bool, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<bool>(new Func<bool>(capture.ds)), 9300);
     }
 
     /// <summary>
@@ -79,7 +79,7 @@ public static partial class StringExtensions
         {
             // Folders that are missing, too long or not readable end this branch quietly, because
             // ListEntries turns those errors into ArgumentException.
-            await am.gg(am.gk<ArgumentException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(listing.ListEntries)), 9300));
+            await AwaitExtensions.WithoutContext(AwaitExtensions.WithTimeout<ArgumentException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(listing.ListEntries)), 9300));
         }
         catch (ArgumentException)
         {
@@ -102,7 +102,7 @@ public static partial class StringExtensions
             // A file whose info cannot be read is skipped, so the callback never sees it.
             try
             {
-                FileInfo fileInfo = await am.gg<FileInfo>(GetFileInfoAsync(listing.Directory));
+                FileInfo fileInfo = await AwaitExtensions.WithoutContext<FileInfo>(GetFileInfoAsync(listing.Directory));
                 listing.Token.ThrowIfCancellationRequested();
                 callback(fileInfo, callbackState);
             }
@@ -114,7 +114,7 @@ public static partial class StringExtensions
         foreach (string entry in listing.Entries)
         {
             listing.Token.ThrowIfCancellationRequested();
-            await am.gg(ScanFilesAsync<T>(entry, callback, callbackState, filter, listing.Token));
+            await AwaitExtensions.WithoutContext(ScanFilesAsync<T>(entry, callback, callbackState, filter, listing.Token));
         }
     }
 
@@ -122,7 +122,7 @@ public static partial class StringExtensions
     {
         FileInfoCapture capture = new FileInfoCapture();
         capture.FilePath = fullPath;
-        return am.gj<FileInfo, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<FileInfo>(new Func<FileInfo>(capture.cq)), 9300);
+        return AwaitExtensions.WithTimeout<FileInfo, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<FileInfo>(new Func<FileInfo>(capture.cq)), 9300);
     }
 
     public static string CombinePathWithSuffix(this string @fullPath, string prefix)

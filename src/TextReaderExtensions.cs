@@ -19,16 +19,16 @@ public static class TextReaderExtensions
             while (true)
             {
                 // Read the next line.
-                var ReadTask = am.gg(reader.ReadLineAsync());
+                var ReadTask = AwaitExtensions.WithoutContext(reader.ReadLineAsync());
 
-                var awaiter = ReadTask.hq();
+                var awaiter = ReadTask.GetAwaiter();
 
                 // Wait for data.
                 await awaiter;
 
                 // Only null means end of input; an empty string is a blank line and the loop goes
                 // on.
-                var nextLine = awaiter.kn();
+                var nextLine = awaiter.GetResult();
 
                 // Nothing here? break.
                 if (nextLine == null)
