@@ -5,7 +5,7 @@ public static partial class StringExtensions
 {
     private sealed partial class FileInfoCapture
     {
-        internal FileInfo cq()
+        internal FileInfo GetFileInfo()
         {
             return new FileInfo(this.FilePath);
         }
@@ -13,7 +13,7 @@ public static partial class StringExtensions
 
     private sealed partial class CopyCapture
     {
-        internal void cx()
+        internal void Copy()
         {
             File.Copy(this.Source, this.Destination);
         }
@@ -25,7 +25,7 @@ public static partial class StringExtensions
         /// An absent file is no error. A path that cannot be deleted, such as a folder, is reported
         /// as IOException, which is what the callers handle.
         /// </summary>
-        internal void dl()
+        internal void Delete()
         {
             try
             {
@@ -40,7 +40,7 @@ public static partial class StringExtensions
 
     private sealed partial class StringsCapture
     {
-        internal string[] dq()
+        internal string[] ListEntries()
         {
             return Directory.GetFileSystemEntries(this.FilePath);
         }
@@ -48,7 +48,7 @@ public static partial class StringExtensions
 
     private sealed partial class BoolCapture
     {
-        internal bool dn()
+        internal bool Exists()
         {
             return File.Exists(this.FilePath) || Directory.Exists(this.FilePath);
         }
@@ -56,7 +56,7 @@ public static partial class StringExtensions
 
     private sealed partial class ExistsCapture
     {
-        internal bool ds()
+        internal bool HasFile()
         {
             return File.Exists(this.FilePath);
         }

@@ -32,35 +32,35 @@ public static partial class StringExtensions
         CopyCapture capture = new CopyCapture();
         capture.Source = source;
         capture.Destination = destination;
-        return AwaitExtensions.WithTimeout<IOException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(capture.cx)), 9300);
+        return AwaitExtensions.WithTimeout<IOException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(capture.Copy)), 9300);
     }
 
     public static Task DeleteAsync(this string fullPath)
     {
         DeleteCapture capture = new DeleteCapture();
         capture.FilePath = fullPath;
-        return AwaitExtensions.WithTimeout<IOException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(capture.dl)), 9300);
+        return AwaitExtensions.WithTimeout<IOException>(ThreadPoolTasks.RunActionOnThreadPool(new Action(capture.Delete)), 9300);
     }
 
     public static Task<string[]> ListEntriesAsync(this string folderFull)
     {
         StringsCapture capture = new StringsCapture();
         capture.FilePath = folderFull;
-        return AwaitExtensions.WithTimeout<string[], IOException>(ThreadPoolTasks.RunFuncOnThreadPool<string[]>(new Func<string[]>(capture.dq)), 9300);
+        return AwaitExtensions.WithTimeout<string[], IOException>(ThreadPoolTasks.RunFuncOnThreadPool<string[]>(new Func<string[]>(capture.ListEntries)), 9300);
     }
 
     public static Task<bool> ExistsAsync(this string fullPath)
     {
         BoolCapture capture = new BoolCapture();
         capture.FilePath = fullPath;
-        return AwaitExtensions.WithTimeout<bool, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<bool>(new Func<bool>(capture.dn)), 9300);
+        return AwaitExtensions.WithTimeout<bool, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<bool>(new Func<bool>(capture.Exists)), 9300);
     }
 
     public static Task<bool> HasFileAsync(this string fullPath)
     {
         ExistsCapture capture = new ExistsCapture();
         capture.FilePath = fullPath;
-        return AwaitExtensions.WithTimeout<bool, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<bool>(new Func<bool>(capture.ds)), 9300);
+        return AwaitExtensions.WithTimeout<bool, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<bool>(new Func<bool>(capture.HasFile)), 9300);
     }
 
     /// <summary>
@@ -122,7 +122,7 @@ public static partial class StringExtensions
     {
         FileInfoCapture capture = new FileInfoCapture();
         capture.FilePath = fullPath;
-        return AwaitExtensions.WithTimeout<FileInfo, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<FileInfo>(new Func<FileInfo>(capture.cq)), 9300);
+        return AwaitExtensions.WithTimeout<FileInfo, IOException>(ThreadPoolTasks.RunFuncOnThreadPool<FileInfo>(new Func<FileInfo>(capture.GetFileInfo)), 9300);
     }
 
     public static string CombinePathWithSuffix(this string @fullPath, string prefix)
