@@ -182,11 +182,11 @@ public class HelperTests
         Assert.True(Thread.CurrentThread.IsThreadPoolThread);
     }
 
-    private sealed class Item : d<Item>, IComparable<Item>
+    private sealed class Item : ICloneable<Item>, IComparable<Item>
     {
         public int Value;
 
-        public Item ce(object state) => new Item { Value = this.Value / 2 };
+        public Item Clone(object state) => new Item { Value = this.Value / 2 };
 
         public int CompareTo(Item other) => this.Value.CompareTo(other.Value);
     }

@@ -4,14 +4,14 @@ using System.Collections.Generic;
 public static class ItemCloner
 {
     /// <summary>
-    /// Each item is cloned through ce(null). Clones that compare equal collapse into one entry.
+    /// Each item is cloned through Clone(null). Clones that compare equal collapse into one entry.
     /// </summary>
-    public static OrderedSet<_T> CloneAll<_T>(OrderedSet<_T> hs) where _T : d<_T>
+    public static OrderedSet<T> CloneAll<T>(OrderedSet<T> items) where T : ICloneable<T>
     {
-        OrderedSet<_T> set = new OrderedSet<_T>();
-        foreach (_T item in hs)
+        OrderedSet<T> set = new OrderedSet<T>();
+        foreach (T item in items)
         {
-            set.Add(item.ce(null));
+            set.Add(item.Clone(null));
         }
         return set;
     }
@@ -66,10 +66,10 @@ public sealed class OrderedSet<T> : SortedDictionary<T, bool>, ICollection<T>, I
     /// <summary>
     /// Passing this set itself leaves it empty, because it is cleared before it is read.
     /// </summary>
-    public void ReplaceWith(OrderedSet<T> hs)
+    public void ReplaceWith(OrderedSet<T> items)
     {
         this.Clear();
-        foreach (T t in hs)
+        foreach (T t in items)
         {
             this.Add(t);
         }
@@ -77,11 +77,11 @@ public sealed class OrderedSet<T> : SortedDictionary<T, bool>, ICollection<T>, I
 }
 
 /// <summary>
-/// An item that gives its own clone through ce.
+/// An item that gives its own clone through Clone.
 /// </summary>
-public interface d<T>
+public interface ICloneable<T>
 {
-    T ce(object state);
+    T Clone(object state);
 }
 
 public interface bt<T>
