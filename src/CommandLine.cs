@@ -11,20 +11,20 @@ public static class CommandLine
     /// and stalling the child. Start failures other than InvalidOperationException are wrapped in
     /// InvalidOperationException.
     /// </summary>
-    public static Task RunProcessAsync(this Process @section, string talks, ProcessPriorityClass priority, Action<string> doCallBack)
+    public static Task RunProcessAsync(this Process process, string commandLine, ProcessPriorityClass priority, Action<string> doCallBack)
     {
         string program;
         string args;
         try
         {
-            ParseCommandLine(talks, out program, out args);
-            section.StartInfo.FileName = program;
-            section.StartInfo.Arguments = args;
-            section.StartInfo.UseShellExecute = false;
-            section.StartInfo.CreateNoWindow = true;
-            section.StartInfo.RedirectStandardOutput = true;
-            section.StartInfo.RedirectStandardError = true;
-            section.Start();
+            ParseCommandLine(commandLine, out program, out args);
+            process.StartInfo.FileName = program;
+            process.StartInfo.Arguments = args;
+            process.StartInfo.UseShellExecute = false;
+            process.StartInfo.CreateNoWindow = true;
+            process.StartInfo.RedirectStandardOutput = true;
+            process.StartInfo.RedirectStandardError = true;
+            process.Start();
         }
         catch (InvalidOperationException)
         {
@@ -35,19 +35,19 @@ public static class CommandLine
             throw new InvalidOperationException(string.Empty, innerException);
         }
         // Set only after Start, because the priority applies to a running process.
-        section.PriorityClass = priority;
+        process.PriorityClass = priority;
         try
         {
             // A failure to turn off the priority boost is ignored, so the run goes on.
-            section.PriorityBoostEnabled = false;
+            process.PriorityBoostEnabled = false;
         }
         catch
         {
         }
         return Task.WhenAll(new Task[]
         {
-            TextReaderExtensions.ReadLinesAsync(section.StandardOutput, doCallBack),
-            TextReaderExtensions.ReadLinesAsync(section.StandardError, doCallBack)
+            TextReaderExtensions.ReadLinesAsync(process.StandardOutput, doCallBack),
+            TextReaderExtensions.ReadLinesAsync(process.StandardError, doCallBack)
         });
     }
     /// <summary>

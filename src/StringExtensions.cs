@@ -17,14 +17,14 @@ public static partial class StringExtensions
     /// includes the terminating null, and the second fills the buffer. An empty result is reported
     /// as IOException.
     /// </summary>
-    public static async Task<string> ReadShortPath(this string Path)
+    public static async Task<string> ReadShortPath(this string path)
     {
         await ThreadPoolTasks.YieldAwaiter;
-        uint l = GetShortPathName(Path, null, 0);
-        System.Text.StringBuilder r = new System.Text.StringBuilder((int)l);
-        GetShortPathName(Path, r, l);
-        if (r.Length <= 0) throw new IOException();
-        return r.ToString();
+        uint length = GetShortPathName(path, null, 0);
+        System.Text.StringBuilder shortPath = new System.Text.StringBuilder((int)length);
+        GetShortPathName(path, shortPath, length);
+        if (shortPath.Length <= 0) throw new IOException();
+        return shortPath.ToString();
     }
 
     public static Task CopyFileAsync(this string source, string destination)
@@ -64,15 +64,15 @@ public static partial class StringExtensions
     }
 
     /// <summary>
-    /// Walks FilePath depth-first, one entry at a time. Each path is first listed as a folder; only
+    /// Walks path depth-first, one entry at a time. Each path is first listed as a folder; only
     /// an IOException from that listing makes it be handled as a file. Cancellation is checked
     /// before each step and surfaces as OperationCanceledException.
     /// </summary>
-    public static async Task ScanFilesAsync<T>(this string FilePath, Action<FileInfo, object> callback, object callbackState, SortedDictionary<string, T> filter, CancellationToken Token)
+    public static async Task ScanFilesAsync<T>(this string path, Action<FileInfo, object> callback, object callbackState, SortedDictionary<string, T> filter, CancellationToken token)
     {
         DirectoryListing<T> listing = new DirectoryListing<T>();
-        listing.Token = Token;
-        listing.Directory = FilePath;
+        listing.Token = token;
+        listing.Directory = path;
         listing.Entries = null;
         bool isFile = false;
         try
@@ -148,27 +148,24 @@ public static partial class StringExtensions
     {
         // Takes the last dot in the whole string, folders included: "C:\v1.2\readme" gives
         // "C:\v1".
-        int num = @fullPath.LastIndexOf('.');
-        return (num < 0) ? @fullPath : @fullPath.Substring(0, num);
+        int dotIndex = @fullPath.LastIndexOf('.');
+        return (dotIndex < 0) ? @fullPath : @fullPath.Substring(0, dotIndex);
     }
 
     public static string GetExtension(this string @fullPath)
     {
-        int num = @fullPath.LastIndexOf('.');
-        return (num < 0) ? string.Empty : @fullPath.Substring(num + 1);
+        int dotIndex = @fullPath.LastIndexOf('.');
+        return (dotIndex < 0) ? string.Empty : @fullPath.Substring(dotIndex + 1);
     }
 
-    public static string GetFileName(this string myselfPath) => Path.GetFileName(myselfPath);
-    public static string GetDirectoryName(this string myselfPath) => Path.GetDirectoryName(myselfPath);
-    public static string ChangeExtension(this string name, string locate)
+    public static string GetFileName(this string path) => Path.GetFileName(path);
+    public static string GetDirectoryName(this string path) => Path.GetDirectoryName(path);
+    public static string ChangeExtension(this string name, string extension)
     {
-        string name2 = name;
-        string text = GetPathWithoutExtension(name2);
-        string text2 = ResourceStrings.GetString(1693976765);
-        // The separator is added even when locate is empty.
-        return text + text2 + locate;
+        // The separator is added even when extension is empty.
+        return GetPathWithoutExtension(name) + ResourceStrings.GetString(1693976765) + extension;
     }
-    public static string CombinePath(this string folderPath, string locate) => Path.Combine(folderPath, locate);
+    public static string CombinePath(this string folderPath, string relativePath) => Path.Combine(folderPath, relativePath);
 
     /// <summary>
     /// The result alternates whitespace runs and words and always starts with a run, which is empty
@@ -217,9 +214,9 @@ public static partial class StringExtensions
     }
 
     /// <summary>
-    /// num must be between 0 and the length, or Substring throws.
+    /// count must be between 0 and the length, or Substring throws.
     /// </summary>
-    public static string SkipChars(this string @s, int num) => s.Substring(num, s.Length - num);
+    public static string SkipChars(this string @s, int count) => s.Substring(count, s.Length - count);
 
     /// <summary>
     /// target is a regular expression, not literal text, so "." counts every character.
@@ -228,19 +225,17 @@ public static partial class StringExtensions
 
     public static uint CountChar(this string @s, char target)
     {
-        uint num = 0;
-        string text = s;
-        int num2 = 0;
-        while (num2 < text.Length)
+        uint count = 0;
+        int index = 0;
+        while (index < s.Length)
         {
-            bool flag = text[num2] == target;
-            if (flag)
+            if (s[index] == target)
             {
-                num += 1;
+                count += 1;
             }
-            num2++;
+            index++;
         }
-        return num;
+        return count;
     }
 
     public static OrderedSet<char> ToCharSet(this string @s)
@@ -274,24 +269,24 @@ public static partial class StringExtensions
     /// </summary>
     public static void SplitLast(this string @s, char target, out string former, out string latter)
     {
-        int num = s.LastIndexOf(target);
-        if (num < 0)
+        int index = s.LastIndexOf(target);
+        if (index < 0)
         {
             former = s;
             latter = string.Empty;
             return;
         }
-        former = s.Substring(0, num);
-        latter = s.Substring(num + 1);
+        former = s.Substring(0, index);
+        latter = s.Substring(index + 1);
     }
 
-    public static string JoinWith(IEnumerable<string> ay, string separetor)
+    public static string JoinWith(IEnumerable<string> strings, string separator)
     {
-        IEnumerator<string> enumerator = ay.GetEnumerator();
+        IEnumerator<string> enumerator = strings.GetEnumerator();
         if (!enumerator.MoveNext()) return string.Empty;
         StringBuilder stringBuilder = new StringBuilder(enumerator.Current);
         while (enumerator.MoveNext())
-        stringBuilder.Append(separetor + enumerator.Current);
+        stringBuilder.Append(separator + enumerator.Current);
         return stringBuilder.ToString();
     }
 
@@ -328,14 +323,14 @@ public static partial class StringExtensions
     /// </summary>
     public static List<string> ChunkString(this string @s, int divideLength)
     {
-        int num = s.Length;
-        int num2 = 0;
+        int remaining = s.Length;
+        int start = 0;
         List<string> list = new List<string>();
-        while (num > 0)
+        while (remaining > 0)
         {
-            num -= divideLength;
-            list.Add(s.Substring(num2, num < 0 ? divideLength + num : divideLength));
-            num2 += divideLength;
+            remaining -= divideLength;
+            list.Add(s.Substring(start, remaining < 0 ? divideLength + remaining : divideLength));
+            start += divideLength;
         }
         return list;
     }
@@ -344,7 +339,7 @@ public static partial class StringExtensions
     /// Characters outside the category act as separators and are dropped. With None, "ab,,c" in
     /// LowercaseLetter gives "ab", "", "c". RemoveEmptyEntries gives "ab", "c".
     /// </summary>
-    public static List<string> SplitByCategory(this string @s, UnicodeCategory category, StringSplitOptions historpa)
+    public static List<string> SplitByCategory(this string @s, UnicodeCategory category, StringSplitOptions options)
     {
         List<string> list = new List<string>();
         StringBuilder builder = new StringBuilder();
@@ -354,13 +349,13 @@ public static partial class StringExtensions
             {
                 builder.Append(ch);
             }
-            else if (historpa != StringSplitOptions.RemoveEmptyEntries || builder.Length > 0)
+            else if (options != StringSplitOptions.RemoveEmptyEntries || builder.Length > 0)
             {
                 list.Add(builder.ToString());
                 builder.Clear();
             }
         }
-        if (historpa == StringSplitOptions.RemoveEmptyEntries && builder.Length <= 0)
+        if (options == StringSplitOptions.RemoveEmptyEntries && builder.Length <= 0)
         {
             return list;
         }
@@ -380,8 +375,7 @@ public static partial class StringExtensions
             this.Token.ThrowIfCancellationRequested();
             try
             {
-                string[] array = System.IO.Directory.GetFileSystemEntries(this.Directory.EndsWith(ResourceStrings.GetString(1693976749)) ? (this.Directory + ResourceStrings.GetString(1693976757)) : this.Directory);
-                this.Entries = array;
+                this.Entries = System.IO.Directory.GetFileSystemEntries(this.Directory.EndsWith(ResourceStrings.GetString(1693976749)) ? (this.Directory + ResourceStrings.GetString(1693976757)) : this.Directory);
             }
             catch (ArgumentException)
             {

@@ -9,9 +9,7 @@ public static class TextReaderExtensions
     /// </summary>
     public static Task ReadLinesAsync(this TextReader reader, Action<string> lineCallback)
     {
-        var task = Core();
-
-        return task;
+        return Core();
 
         // Completes at end of input, or faults if a read or the callback throws.
         async Task Core()
@@ -19,9 +17,9 @@ public static class TextReaderExtensions
             while (true)
             {
                 // Read the next line.
-                var ReadTask = AwaitExtensions.WithoutContext(reader.ReadLineAsync());
+                var readTask = AwaitExtensions.WithoutContext(reader.ReadLineAsync());
 
-                var awaiter = ReadTask.GetAwaiter();
+                var awaiter = readTask.GetAwaiter();
 
                 // Wait for data.
                 await awaiter;
